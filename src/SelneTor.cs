@@ -1589,7 +1589,7 @@ namespace TelvoTor
 														dmp += "<br>adding row " + count;
 													#region Sorting
 													DateTime dt1 = DateTime.Parse(row["PublishedDate"].ToString());
-													rowDates[count] = dt1.ToString("yy-MM-dd-HH-mm") + "|" + count;
+													rowDates[count] = dt1.ToString("yy-MM-dd-HH-mm") + "|" + (rows.Count - 1);
 													count++;
 													#endregion Sorting
 
@@ -1636,7 +1636,7 @@ namespace TelvoTor
 				int nbrToshow = count;
 				if (paging && nbrToshow > _PageSize)
 				{
-					nbrToshow = _PageSize;
+					nbrToshow = Math.Min(_PageSize, rows.Count);
 				}
 				if (trace)
 					dmp += "<li>Process toplines=" + nbrToshow + "|nbrRows=" + rows.Count;
@@ -1684,7 +1684,7 @@ namespace TelvoTor
 						{
 							prev.Enabled = false;
 						}
-						if (pageNbr >= count / _PageSize)
+						if (page1 >= page2)
 						{
 							next.Enabled = false;
 						}
