@@ -573,7 +573,7 @@ namespace TelvoTor
 
 		private string HtmlSubString(string input, int start, int length)
 		{
-			string decoded = HttpUtility.HtmlDecode(input.Substring(start).Trim());
+			string decoded = HttpUtility.HtmlDecode(input.Substring(start).TrimEnd());
 
 			return HttpUtility.HtmlEncode(decoded.Substring(0, length));
 		}
@@ -671,7 +671,7 @@ namespace TelvoTor
 					string licFile = sfaPath.Substring(0, finx) + @"\Features\TelvoTor\License.txt";
 					if (trace)
 						dmp += "<li>LicFile=" + licFile;
-					StreamReader sr = new StreamReader(licFile);
+					StreamReader sr = new StreamReader(licFile.Replace('\\', Path.DirectorySeparatorChar));
 					licKey = sr.ReadToEnd();
 					if (trace)
 						dmp += "<br>LicKey read (" + licKey.Length + " chars)";
@@ -1192,10 +1192,10 @@ namespace TelvoTor
 													if (_NewFlag && pubDate.AddDays(newFlagDays) >= DateTime.Today)
 													{
 														newImg = "<img src='/_layouts/" + localeLCID + "/images/new.gif' alt='New' title='New' class='ms-newgif' />";
-														postItemStyle = " AEBLitemtitlenew'";
+														postItemStyle = " AEBLitemtitlenew";
 													}
 
-													string title = detailLink + "<strong><span class='AEBLitemtitle" + postItemStyle + " style='" + titleStyle + "'>" + HttpUtility.HtmlEncode(row["Title"].ToString()) + "</span></strong></a>" + newImg + "<br/>";
+													string title = detailLink + "<strong><span class='AEBLitemtitle" + postItemStyle + "' style='" + titleStyle + "'>" + HttpUtility.HtmlEncode(row["Title"].ToString()) + "</span></strong></a>" + newImg + "<br/>";
 													if (aeTrace == 4724)
 														return;
 
