@@ -111,11 +111,19 @@ namespace TelvoTor.Tests
         public readonly ManualResetEvent Done = new ManualResetEvent(false);
         public int Status;
         readonly byte[] body;
+        readonly string page;
 
         public Request(string page, string query, TextWriter output, string form) : base(page, query, output)
         {
+            this.page = page;
             body = form == null ? null : Encoding.ASCII.GetBytes(form);
         }
+
+        // Pages in folders: the whole path is the file's, none of it path info.
+        public override string GetUriPath() { return "/" + page; }
+        public override string GetFilePath() { return "/" + page; }
+        public override string GetPathInfo() { return ""; }
+        public override string GetFilePathTranslated() { return Path.Combine(GetAppPathTranslated(), page); }
 
         public override string GetHttpVerbName() { return body == null ? "GET" : "POST"; }
         public override byte[] GetPreloadedEntityBody() { return body; }
