@@ -80,7 +80,7 @@ namespace TelvoTor.Tests
         public string Click(string page, string target)
         {
             var fields = Regex.Matches(page, "<input type=\"hidden\" name=\"([^\"]*)\"[^>]*value=\"([^\"]*)\"")
-                .Cast<Match>().Where(m => !m.Groups[1].Value.StartsWith("__EVENTT") && !m.Groups[1].Value.StartsWith("__EVENTA"))
+                .Cast<Match>().Where(m => m.Groups[1].Value != "__EVENTTARGET" && m.Groups[1].Value != "__EVENTARGUMENT")
                 .Select(m => m.Groups[1].Value + "=" + HttpUtility.UrlEncode(HttpUtility.HtmlDecode(m.Groups[2].Value)));
             return Get("Default.aspx", "", string.Join("&", fields) + "&__EVENTTARGET=" + HttpUtility.UrlEncode(target) + "&__EVENTARGUMENT=");
         }
