@@ -205,8 +205,9 @@ namespace Microsoft.SharePoint
             {
                 foreach (XElement list in web.Elements("List").Where(l => template == null || (string)l.Attribute("Template") == template))
                 {
+                    string[] ids = { Content.Id(list).ToString("B"), Content.Id(web).ToString("B") };
                     var posts = list.Elements("Item").Where(i => where == null || Matches(where, i))
-                        .Select(i => new[] { Content.Id(list).ToString("B"), Content.Id(web).ToString("B") }.Concat(fields.Select(f => Field(i, f))).ToArray());
+                        .Select(i => ids.Concat(fields.Select(f => Field(i, f))).ToArray());
                     posts = Ordered(posts, order, fields);
                     rows.AddRange(query.RowLimit > 0 ? posts.Take((int)query.RowLimit) : posts);
                 }
