@@ -916,10 +916,6 @@ namespace TelvoTor
 								return;
 							SPSiteDataQuery q = new SPSiteDataQuery();
 							#region Templates
-							if (_NbrItemsPerList > 0)
-							{
-								q.RowLimit = (uint)_NbrItemsPerList;
-							}
 							q.ViewFields = "<FieldRef Name=\"ID\"/>";
 							q.ViewFields += "<FieldRef Name=\"Title\"/>";
 							q.ViewFields += "<FieldRef Name='Author' Type='User' Nullable='TRUE' />";
@@ -1186,7 +1182,7 @@ namespace TelvoTor
 														}
 													}
 
-													string detailLink = "<a href='" + bURL + "/" + detailPageUrl + "?ID=" + itemID + "&Source=" + pageUrl + "'>";
+													string detailLink = "<a href='" + bURL + "/" + detailPageUrl + "?ID=" + itemID + "&Source=" + HttpUtility.UrlEncode(pageUrl) + "'>";
 													string postItemStyle = "";
 													string newImg = "";
 													if (_NewFlag && pubDate.AddDays(newFlagDays) >= DateTime.Today)

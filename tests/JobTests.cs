@@ -19,11 +19,12 @@ namespace TelvoTor.Tests
         {
             string page = new Site().Get();
             Assert.Equal(new[] { "Release 2.0", "Trip to the mountains", "Quarterly results", "Code review tips", "Office move" }, Titles(page));
-            Assert.Contains("<a href='/blogs/bob/Lists/Posts/Post.aspx?ID=2&Source=/Default.aspx'><strong><span class='AEBLitemtitle AEBLitemtitlenew'", page);
+            Assert.Contains("<a href='/blogs/bob/Lists/Posts/Post.aspx?ID=2&Source=%2fDefault.aspx'><strong><span class='AEBLitemtitle AEBLitemtitlenew'", page);
             Assert.Contains("<span class='AEBLitemtitle' style=''>Office move</span></strong></a><br/>", page);
-            Assert.Contains("in the last months. Read the... <a href='/blogs/bob/Lists/Posts/Post.aspx?ID=2&Source=/Default.aspx'>(read more)</a>", page);
-            // At most one post a blog, and that is Alice's future post, which is hidden.
-            Assert.Equal(new[] { "Release 2.0", "Quarterly results" }, Titles(new Site("NbrItemsPerList='1'").Get()));
+            Assert.Contains("in the last months. Read the... <a href='/blogs/bob/Lists/Posts/Post.aspx?ID=2&Source=%2fDefault.aspx'>(read more)</a>", page);
+            // At most one shown post a blog: Alice's future post is hidden and does not count.
+            Assert.Equal(new[] { "Release 2.0", "Trip to the mountains", "Quarterly results" }, Titles(new Site("NbrItemsPerList='1'").Get()));
+            Assert.Contains("?ID=2&Source=%2fDefault.aspx%3fa%3d1%26b%3d%27x'>", new Site().Get("Default.aspx", "a=1&b='x"));
         }
 
         [Fact]
@@ -37,11 +38,11 @@ namespace TelvoTor.Tests
         }
 
         [Theory]
-        [InlineData("IncludeBlogs='blogs/alice;news/blog'", "Trip to the mountains|Quarterly results|Office move|" + Welcome)]
+        [InlineData("IncludeBlogs='blogs/alice;news/blog'", "Trip to the mountains|Quarterly results|Office move|" + Welcome + "|Old notes")]
         [InlineData("IncludeBlogs='!blogs/alice'", "Release 2.0|Quarterly results|Code review tips|Office move|" + Welcome)]
         [InlineData("Category='Tech'", "Release 2.0|Code review tips")]
         [InlineData("Category='Tech;Travel'", "Release 2.0|Trip to the mountains|Code review tips")]
-        [InlineData("Category='!Tech'", "Trip to the mountains|Quarterly results|Office move|" + Welcome + "|" + Welcome)]
+        [InlineData("Category='!Tech'", "Trip to the mountains|Quarterly results|Office move|" + Welcome + "|" + Welcome + "|Old notes")]
         [InlineData("SuppressDefaultPosts='true' Expires='30' NbrItemsPerList='9'", "Release 2.0|Trip to the mountains|Quarterly results|Code review tips|Office move")]
         public void FiltersBlogsCategoriesAndOldPosts(string filter, string titles)
         {
@@ -122,7 +123,7 @@ namespace TelvoTor.Tests
             string[] team = { "Team offsite", "Sprint summary" };
             string page = new Site("SiteName='http://localhost/sites/team' ShowUserPictures='true'").Get();
             Assert.Equal(team, Titles(page));
-            Assert.Contains("<a href='http://localhost/sites/team/blog/Lists/Posts/Post.aspx?ID=1&Source=/Default.aspx'>", page);
+            Assert.Contains("<a href='http://localhost/sites/team/blog/Lists/Posts/Post.aspx?ID=1&Source=%2fDefault.aspx'>", page);
             Assert.Equal("/images/dave.jpg", Pictures(page)[0]);
             Assert.Equal(team, Titles(new Site("", "AEBL_Site", "http://localhost/sites/*").Get()));
             Assert.Equal(new[] { "Release 2.0", "Trip to the mountains", "Quarterly results", "Team offsite", "Sprint summary" },

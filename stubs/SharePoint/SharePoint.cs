@@ -185,7 +185,7 @@ namespace Microsoft.SharePoint
         }
 
         // Evaluates the query over the blog post lists of the webs in its scope: the Where clause,
-        // at most RowLimit posts of each list, all in the order of OrderBy.
+        // all in the order of OrderBy.
         public DataTable GetSiteData(SPSiteDataQuery query)
         {
             XElement caml = XElement.Parse("<Query>" + query.Query + "</Query>");
@@ -206,10 +206,8 @@ namespace Microsoft.SharePoint
                 foreach (XElement list in web.Elements("List").Where(l => template == null || (string)l.Attribute("Template") == template))
                 {
                     string[] ids = { Content.Id(list).ToString("B"), Content.Id(web).ToString("B") };
-                    var posts = list.Elements("Item").Where(i => where == null || Matches(where, i))
-                        .Select(i => ids.Concat(fields.Select(f => Field(i, f))).ToArray());
-                    posts = Ordered(posts, order, fields);
-                    rows.AddRange(query.RowLimit > 0 ? posts.Take((int)query.RowLimit) : posts);
+                    rows.AddRange(list.Elements("Item").Where(i => where == null || Matches(where, i))
+                        .Select(i => ids.Concat(fields.Select(f => Field(i, f))).ToArray()));
                 }
             }
             foreach (string[] row in Ordered(rows, order, fields))
@@ -275,7 +273,6 @@ namespace Microsoft.SharePoint
         public string Webs { get; set; }
         public string Query { get; set; }
         public string ViewFields { get; set; }
-        public uint RowLimit { get; set; }
     }
 
     public class SPRegionalSettings
