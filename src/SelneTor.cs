@@ -1585,6 +1585,8 @@ namespace TelvoTor
 														dmp += "<br>adding row " + count;
 													#region Sorting
 													DateTime dt1 = DateTime.Parse(row["PublishedDate"].ToString());
+													if (count >= rowDates.Length)
+														Array.Resize(ref rowDates, count + 200);
 													rowDates[count] = dt1.ToString("yy-MM-dd-HH-mm") + "|" + (rows.Count - 1);
 													count++;
 													#endregion Sorting

@@ -126,6 +126,12 @@ namespace TelvoTor.Tests
             Assert.Contains("<a href='http://localhost/sites/team/blog/Lists/Posts/Post.aspx?ID=1&Source=%2fDefault.aspx'>", page);
             Assert.Equal("/images/dave.jpg", Pictures(page)[0]);
             Assert.Equal(team, Titles(new Site("", "AEBL_Site", "http://localhost/sites/*").Get()));
+            Site many = new Site("NbrItems='2' NbrItemsPerList='300' PageSize='0'", "AEBL_Site", "http://localhost/sites/*");
+            many.Content(farm => farm.Descendants("List").Last().Add(Enumerable.Range(3, 200).Select(n => new XElement("Item",
+                new XAttribute("ID", n), new XAttribute("Title", "Post " + n), new XAttribute("Author", "1"), new XAttribute("PublishedDate", -10 - n), "."))));
+            page = many.Get();
+            Assert.Equal(team, Titles(page));
+            Assert.DoesNotContain("Web Error", page);
             Assert.Equal(new[] { "Release 2.0", "Trip to the mountains", "Quarterly results", "Team offsite", "Sprint summary" },
                 Titles(new Site("SiteName='http://localhost/sites/team;http://localhost/'").Get()));
             Assert.Contains("Error: There is no Web named \"/sites/none\".", new Site("SiteName='http://localhost/sites/none'").Get());
