@@ -900,6 +900,8 @@ namespace TelvoTor
 						int finx1 = siteColl.IndexOf("/personal/");
 						mySiteDomain = siteColl.Substring(0, finx1);
 					}
+					try
+					{
 					SPSecurity.RunWithElevatedPrivileges(delegate()
 					{
 						if (siteColl != "current")
@@ -1178,7 +1180,7 @@ namespace TelvoTor
 														int p3 = list.ParentWebUrl.LastIndexOf("/");
 														if (p3 > 0)
 														{
-															bURL = siteColl + "/" + list.ParentWebUrl.Substring(p3+1);
+															bURL = new Uri(siteColl).GetLeftPart(UriPartial.Authority) + list.ParentWebUrl;
 														}
 													}
 
@@ -1206,7 +1208,7 @@ namespace TelvoTor
 														int start1 = body.IndexOf("src=", posImage + 4);
 														if (start1 > 0)
 														{
-															int end1 = body.IndexOf("\"", start1 + 5);
+															int end1 = body.IndexOf(body[start1 + 4], start1 + 5);
 															pictureURL_n = body.Substring(start1 + 5, end1 - start1 - 5);
 															if (pictureURL_n.StartsWith("/personal/"))
 															{
@@ -1301,23 +1303,24 @@ namespace TelvoTor
 																	{
 																		if (siteColl == "current")
 																		{
-																			SPSite spsite1 = new SPSite(siteUrl);
-																			SPWeb spweb1 = spsite1.OpenWeb();
-																			SPList thelist1 = spweb1.SiteUserInfoList;
-																			SPListItem item = thelist1.Items.GetItemById(userID);
-																			pictureURL = (string)item["Picture"];
-																			email = (string)item["EMail"];
-																			spweb1.Dispose();
-																			spsite1.Dispose();
+																			using (SPSite spsite1 = new SPSite(siteUrl))
+																			using (SPWeb spweb1 = spsite1.OpenWeb())
+																			{
+																				SPList thelist1 = spweb1.SiteUserInfoList;
+																				SPListItem item = thelist1.Items.GetItemById(userID);
+																				pictureURL = (string)item["Picture"];
+																				email = (string)item["EMail"];
+																			}
 																		}
 																		else
 																		{
-																			SPWeb spweb1 = mySiteSite.OpenWeb();
-																			SPList thelist1 = spweb1.SiteUserInfoList;
-																			SPListItem item = thelist1.Items.GetItemById(userID);
-																			pictureURL = (string)item["Picture"];
-																			email = (string)item["EMail"];
-																			spweb1.Dispose();
+																			using (SPWeb spweb1 = mySiteSite.OpenWeb())
+																			{
+																				SPList thelist1 = spweb1.SiteUserInfoList;
+																				SPListItem item = thelist1.Items.GetItemById(userID);
+																				pictureURL = (string)item["Picture"];
+																				email = (string)item["EMail"];
+																			}
 																		}
 																	});
 																	if (cacheDuration > 0)
@@ -1617,9 +1620,13 @@ namespace TelvoTor
 									return;
 							}
 					});
-					if (!String.IsNullOrEmpty(blogSite))
+					}
+					finally
 					{
-						mySiteSite.Dispose();
+						if (!String.IsNullOrEmpty(blogSite) && mySiteSite != null)
+						{
+							mySiteSite.Dispose();
+						}
 					}
 					if (aeTrace == 4727)
 						break;
