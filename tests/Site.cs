@@ -18,6 +18,13 @@ namespace TelvoTor.Tests
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "telvotor-" + Guid.NewGuid().ToString("N"));
         Host host;
 
+        // Mono watches each hosted app's files with inotify instances that it never gives back, and
+        // the tests host more apps than the user's inotify limit (128): the watchers are switched off.
+        static Site()
+        {
+            Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
+        }
+
         public Site(string attributes = "", params string[] appSettings)
         {
             string example = Path.Combine(Root, "example");
