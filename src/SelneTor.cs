@@ -381,30 +381,30 @@ namespace TelvoTor
 
 		bool paging = false;
 		int pageNbr = 0;
-		private HiddenField tboxPageNbr;
-		int blogRollupInstanceCounter = 0;
+		private HiddenField hiddenPageNbr;
+		int blogRollupInstanceId = 0;
         bool trace = false;
         bool isDisabled = false;
 		private void PagerPrev_Click(Object sender, EventArgs e)
 		{
-			if (!String.IsNullOrEmpty(tboxPageNbr.Value))
+			if (!String.IsNullOrEmpty(hiddenPageNbr.Value))
 			{
-				pageNbr = int.Parse(tboxPageNbr.Value);
+				pageNbr = int.Parse(hiddenPageNbr.Value);
 			}
 			if (pageNbr > 0)
 			{
 				pageNbr--;
-				tboxPageNbr.Value = pageNbr.ToString();
+				hiddenPageNbr.Value = pageNbr.ToString();
 			}
 		}
 		private void PagerNext_Click(Object sender, EventArgs e)
 		{
-			if (!String.IsNullOrEmpty(tboxPageNbr.Value))
+			if (!String.IsNullOrEmpty(hiddenPageNbr.Value))
 			{
-				pageNbr = int.Parse(tboxPageNbr.Value);
+				pageNbr = int.Parse(hiddenPageNbr.Value);
 			}
 			pageNbr++;
-			tboxPageNbr.Value = pageNbr.ToString();
+			hiddenPageNbr.Value = pageNbr.ToString();
 		}
 
 		protected override void CreateChildControls()
@@ -434,9 +434,9 @@ namespace TelvoTor
 				next.Attributes.Add("style","font:bold 12pt Consolas;text-decoration:none");
 				this.Controls.Add(next);
 
-				tboxPageNbr = new HiddenField();
-				tboxPageNbr.EnableViewState = true;
-				this.Controls.Add(tboxPageNbr);
+				hiddenPageNbr = new HiddenField();
+				hiddenPageNbr.EnableViewState = true;
+				this.Controls.Add(hiddenPageNbr);
 			}
 		}
 
@@ -649,7 +649,7 @@ namespace TelvoTor
 			if (aeTrace == 4712)
 				return;
             Random rnd = new Random(System.Guid.NewGuid().GetHashCode());
-			blogRollupInstanceCounter = rnd.Next(999999);
+			blogRollupInstanceId = rnd.Next(999999);
             int licStatus = 0;
             string licKey = _LicenseKey;
 			string state = "";
@@ -1201,7 +1201,7 @@ namespace TelvoTor
 													body = body.Replace("&nbsp;", " ");
 													body = body.Replace("  ", " ");
 
-													string pictureURL_n = "";
+													string bodyPictureURL = "";
 													int posImage = body.IndexOf("<img");
 													if (posImage >= 0)
 													{
@@ -1209,10 +1209,10 @@ namespace TelvoTor
 														if (start1 > 0)
 														{
 															int end1 = body.IndexOf(body[start1 + 4], start1 + 5);
-															pictureURL_n = body.Substring(start1 + 5, end1 - start1 - 5);
-															if (pictureURL_n.StartsWith("/personal/"))
+															bodyPictureURL = body.Substring(start1 + 5, end1 - start1 - 5);
+															if (bodyPictureURL.StartsWith("/personal/"))
 															{
-																pictureURL_n = mySiteDomain + pictureURL_n;
+																bodyPictureURL = mySiteDomain + bodyPictureURL;
 															}
 														}
 													}
@@ -1242,16 +1242,16 @@ namespace TelvoTor
 														string moreBody = "";
 														if (_More > 0)
 														{
-															string moreBody1 = "";
+															string plainMoreBody = "";
 															for (int y = 0; y < _More; y++)
 															{
-																moreBody1 += words[y];
+																plainMoreBody += words[y];
 																if (y < _More - 1)
 																{
-																	moreBody1 += " ";
+																	plainMoreBody += " ";
 																}
 															}
-															moreBody = TruncateHtml(body, moreBody1.Length);
+															moreBody = TruncateHtml(body, plainMoreBody.Length);
 														}
 														body = moreBody + detailLink + _MoreText + "</a>";
 													}
@@ -1267,20 +1267,20 @@ namespace TelvoTor
 													string email = "";
 													#endregion Author
 
-													string row1 = "<tr>";
+													string rowHtml = "<tr>";
 													#region author
 													if (extractImage)
 													{
-														row1 += "<td class=AEBlogPicture valign=top style='" + topline + ";padding-right:10px'>";
-														if(pictureURL_n == "")
+														rowHtml += "<td class=AEBlogPicture valign=top style='" + topline + ";padding-right:10px'>";
+														if(bodyPictureURL == "")
 														{
-															pictureURL_n = defaultThumb;
+															bodyPictureURL = defaultThumb;
 														}
-														if (!String.IsNullOrEmpty(pictureURL_n))
+														if (!String.IsNullOrEmpty(bodyPictureURL))
 														{
-															row1 += "<img style='" + imageBorder + "margin-top:3px' width=" + thumbSize + " src='" + pictureURL_n + "'>";
+															rowHtml += "<img style='" + imageBorder + "margin-top:3px' width=" + thumbSize + " src='" + bodyPictureURL + "'>";
 														}
-														row1 += "</td>";
+														rowHtml += "</td>";
 													}
 													else
 													{
@@ -1306,8 +1306,8 @@ namespace TelvoTor
 																			using (SPSite spsite1 = new SPSite(siteUrl))
 																			using (SPWeb spweb1 = spsite1.OpenWeb())
 																			{
-																				SPList thelist1 = spweb1.SiteUserInfoList;
-																				SPListItem item = thelist1.Items.GetItemById(userID);
+																				SPList userInfoList = spweb1.SiteUserInfoList;
+																				SPListItem item = userInfoList.Items.GetItemById(userID);
 																				pictureURL = (string)item["Picture"];
 																				email = (string)item["EMail"];
 																			}
@@ -1316,8 +1316,8 @@ namespace TelvoTor
 																		{
 																			using (SPWeb spweb1 = mySiteSite.OpenWeb())
 																			{
-																				SPList thelist1 = spweb1.SiteUserInfoList;
-																				SPListItem item = thelist1.Items.GetItemById(userID);
+																				SPList userInfoList = spweb1.SiteUserInfoList;
+																				SPListItem item = userInfoList.Items.GetItemById(userID);
 																				pictureURL = (string)item["Picture"];
 																				email = (string)item["EMail"];
 																			}
@@ -1333,11 +1333,11 @@ namespace TelvoTor
 																else
 																{
 																	string strPicEmail = (string)HttpContext.Current.Cache[cacheKey];
-																	int crlfPos = strPicEmail.IndexOf("|");
-																	if (crlfPos > 0)
+																	int separatorPos = strPicEmail.IndexOf("|");
+																	if (separatorPos > 0)
 																	{
-																		pictureURL = strPicEmail.Substring(0, crlfPos);
-																		email = strPicEmail.Substring(crlfPos + 1);
+																		pictureURL = strPicEmail.Substring(0, separatorPos);
+																		email = strPicEmail.Substring(separatorPos + 1);
 																	}
 																	if (trace)
 																		dmp += "<li>fetched User Data from cache for user " + cacheKey + "=" + strPicEmail;
@@ -1368,22 +1368,22 @@ namespace TelvoTor
                                                                             }
                                                                             if (thumbSize == "t")
                                                                             {
-                                                                                string pp1 = pictureURL;
-                                                                                string pp2 = "";
-                                                                                int pp3 = pictureURL.LastIndexOf("/");
-                                                                                if (pp3 > 0)
+                                                                                string fileName = pictureURL;
+                                                                                string folder = "";
+                                                                                int slashPos = pictureURL.LastIndexOf("/");
+                                                                                if (slashPos > 0)
                                                                                 {
-                                                                                    pp2 = pictureURL.Substring(0, pp3);
-                                                                                    pp1 = pictureURL.Substring(pp3);
+                                                                                    folder = pictureURL.Substring(0, slashPos);
+                                                                                    fileName = pictureURL.Substring(slashPos);
                                                                                 }
-                                                                                pp2 = pp2.Replace("/_w", "");
-                                                                                int pp4 = pp1.LastIndexOf(".");
-                                                                                if (pp4 > 0)
+                                                                                folder = folder.Replace("/_w", "");
+                                                                                int dotPos = fileName.LastIndexOf(".");
+                                                                                if (dotPos > 0)
                                                                                 {
-                                                                                    pp1 = pp1.Remove(pp4, 1);
-                                                                                    pp1 = pp1.Insert(pp4, "_");
+                                                                                    fileName = fileName.Remove(dotPos, 1);
+                                                                                    fileName = fileName.Insert(dotPos, "_");
                                                                                 }
-                                                                                pictureURL = pp2 + @"/_t" + pp1 + ".jpg";
+                                                                                pictureURL = folder + @"/_t" + fileName + ".jpg";
                                                                                 pictureURL = pictureURL.Replace("_jpg_jpg", "_jpg");
                                                                             }
 																	}
@@ -1399,18 +1399,18 @@ namespace TelvoTor
 																	if (SPVersion < 15)
                                                                         pictureURL = this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "TelvoTor.avatar.gif");
 																}
-																row1 += "<td class=AEBlogPicture valign=top style='" + topline + ";padding-right:10px'>";
+																rowHtml += "<td class=AEBlogPicture valign=top style='" + topline + ";padding-right:10px'>";
                                                                 string imgWidth = "";
                                                                 if (thumbSize != "t")
                                                                 {
                                                                     imgWidth = "width=" + thumbSize;
                                                                 }
-																row1 += "<img style='" + imageBorder + "margin-top:3px' " + imgWidth + " src='" + pictureURL + "'>";
-																row1 += "</td>";
+																rowHtml += "<img style='" + imageBorder + "margin-top:3px' " + imgWidth + " src='" + pictureURL + "'>";
+																rowHtml += "</td>";
 															}
 															catch (Exception err011)
 															{
-																row1 += "<td><b>" + err011.Message + "</b></td>";
+																rowHtml += "<td><b>" + err011.Message + "</b></td>";
 															}
 														}
                                                         else if (_ShowBlogIcon)
@@ -1418,25 +1418,25 @@ namespace TelvoTor
                                                             string thumbnailURL = list.ParentWeb.SiteLogoUrl;
                                                             if (!String.IsNullOrEmpty(thumbnailURL))
                                                             {
-                                                                row1 += "<td class=AEBlogPicture valign=top style='" + topline + ";padding-right:10px'>";
-                                                                row1 += "<img style='" + imageBorder + "margin-top:3px' width=" + thumbSize + " src='" + thumbnailURL + "'>";
-                                                                row1 += "</td>";
+                                                                rowHtml += "<td class=AEBlogPicture valign=top style='" + topline + ";padding-right:10px'>";
+                                                                rowHtml += "<img style='" + imageBorder + "margin-top:3px' width=" + thumbSize + " src='" + thumbnailURL + "'>";
+                                                                rowHtml += "</td>";
                                                             }
                                                         }
 													}
 												#endregion author
-													row1 += "<td class=AEBlogBody valign=top style='" + topline + "'>";
+													rowHtml += "<td class=AEBlogBody valign=top style='" + topline + "'>";
 													if (showTitle)
 													{
-														row1 += title;
+														rowHtml += title;
 													}
-													row1 += "<p style='margin-top:2px;margin-bottom:6px'>" + body + "</p>";
+													rowHtml += "<p style='margin-top:2px;margin-bottom:6px'>" + body + "</p>";
 													if (aeTrace == 4726)
 														return;
 
 													if (!String.IsNullOrEmpty(footer) && (!globalFooter))
 													{
-														row1 += footer;
+														rowHtml += footer;
 													}
 													else
 													{
@@ -1444,8 +1444,8 @@ namespace TelvoTor
 
 														if (_ShowBlogName)
 														{
-															row1 += "<a href='" + bURL + "'>";
-															row1 += HttpUtility.HtmlEncode(list.ParentWeb.Title) + "</a>";
+															rowHtml += "<a href='" + bURL + "'>";
+															rowHtml += HttpUtility.HtmlEncode(list.ParentWeb.Title) + "</a>";
 															addBar = true;
 														}
 
@@ -1453,25 +1453,25 @@ namespace TelvoTor
 														{
 															if (addBar)
 															{
-																row1 += " | ";
+																rowHtml += " | ";
 															}
 															if (_ShowPresence)
 															{
 																string imgSrc = "<span><img border=0 height=\"12\" src=\"/_layouts/images/imnhdr.gif\" onload=\"IMNRC('" + email + "')\" ShowOfflinePawn=\"1\" alt=\"presence info\" id=\"AEBLOG_pawn_" + email + "_" + count + "\" >&nbsp;</span>";
 																if (SPVersion >= 15)
-                                                                    imgSrc = "<span class='ms-imnSpan'><a class='ms-imnlink ms-spimn-presenceLink' onclick='IMNImageOnClick(event);return false;' href='#'><span class='ms-spimn-presenceWrapper ms-imnImg ms-spimn-imgSize-10x10'><img name='imnmark' title='' class='ms-spimn-img ms-spimn-presence-offline-10x10x32' id='imn_" + blogRollupInstanceCounter + "_" + count + ",type=smtp' alt='Offline' src='/_layouts/15/images/spimn.png' sip=\"" + email + "\" showofflinepawn='1'></span></a></span>";
+                                                                    imgSrc = "<span class='ms-imnSpan'><a class='ms-imnlink ms-spimn-presenceLink' onclick='IMNImageOnClick(event);return false;' href='#'><span class='ms-spimn-presenceWrapper ms-imnImg ms-spimn-imgSize-10x10'><img name='imnmark' title='' class='ms-spimn-img ms-spimn-presence-offline-10x10x32' id='imn_" + blogRollupInstanceId + "_" + count + ",type=smtp' alt='Offline' src='/_layouts/15/images/spimn.png' sip=\"" + email + "\" showofflinepawn='1'></span></a></span>";
 
-																row1 += imgSrc;
+																rowHtml += imgSrc;
 
 															}
-															row1 += HttpUtility.HtmlEncode(authorparts[1].Substring(1));
+															rowHtml += HttpUtility.HtmlEncode(authorparts[1].Substring(1));
 															addBar = true;
 														}
 														if (_ShowDate)
 														{
 															if (addBar)
 															{
-																row1 += " | ";
+																rowHtml += " | ";
 															}
 															addBar = true;
 															DateTime dDate = DateTime.Parse(row["PublishedDate"].ToString());
@@ -1480,11 +1480,11 @@ namespace TelvoTor
 																string sDate = SPUtility.TimeDeltaAsString(dDate, userNow);
 																if (sDate == "No Date")
 																	sDate = "Today";
-																row1 += sDate;
+																rowHtml += sDate;
 															}
 															else
 															{
-																row1 += string.Format("{0:" + dateFormat + "}", dDate);
+																rowHtml += string.Format("{0:" + dateFormat + "}", dDate);
 															}
 														}
 
@@ -1495,13 +1495,13 @@ namespace TelvoTor
 																string numComments = row["NumComments"].ToString();
 																if (addBar)
 																{
-																	row1 += " | ";
+																	rowHtml += " | ";
 																}
 																addBar = true;
-																string commentsImage1 = "/_layouts/images/notescallout.gif";
+																string commentsImage = "/_layouts/images/notescallout.gif";
 																if (SPVersion < 15)
-																	commentsImage1 = this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "TelvoTor.CommentsIcon.gif");
-																row1 += "<nobr><img src='" + commentsImage1 + "' title='Comments'> " + numComments + "</nobr>";
+																	commentsImage = this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "TelvoTor.CommentsIcon.gif");
+																rowHtml += "<nobr><img src='" + commentsImage + "' title='Comments'> " + numComments + "</nobr>";
 															}
 															catch (Exception errI0)
 															{
@@ -1551,13 +1551,13 @@ namespace TelvoTor
 																			if (trace)
 																				dmp += "<li>Category Lookup values";
 																			catName = "";
-																			foreach (SPFieldLookupValue choicValue in choiceValues)
+																			foreach (SPFieldLookupValue choiceValue in choiceValues)
 																			{
 																				if (!String.IsNullOrEmpty(catName))
 																				{
 																					catName += ", ";
 																				}
-																				catName += choicValue.LookupValue;
+																				catName += choiceValue.LookupValue;
 																			}
 																		}
 																	}
@@ -1569,21 +1569,21 @@ namespace TelvoTor
 																		{
 																			catName = catName.Substring(findx + 2);
 																		}
-																		row1 += "<br/>Category: " + HttpUtility.HtmlEncode(catName);
+																		rowHtml += "<br/>Category: " + HttpUtility.HtmlEncode(catName);
 																	}
 																}
 																catch (Exception err7)
 																{
-																	row1 += "<br>Category Error:" + err7.Message;
+																	rowHtml += "<br>Category Error:" + err7.Message;
 																}
 															}
 														}
 
-														row1 += "<br/><br/>";
+														rowHtml += "<br/><br/>";
 													}
 
-													row1 += "</td></tr>";
-													rows.Add(row1);
+													rowHtml += "</td></tr>";
+													rows.Add(rowHtml);
 													if (trace)
 														dmp += "<br>adding row " + count;
 													#region Sorting
