@@ -608,8 +608,7 @@ namespace TelvoTor
 				userPhoto = true;
 			}
 
-			string options = _Options;
-			foreach (string option in options.Split('|'))
+			foreach (string option in _Options.Split('|'))
 			{
 				string tag = option;
 				string value = "";
@@ -871,7 +870,7 @@ namespace TelvoTor
 				}
 				else
 				{
-					dispName = Microsoft.SharePoint.Utilities.SPUtility.GetLocalizedString("$Resources:Account", "core", (uint)CultureInfo.CurrentUICulture.LCID);
+					dispName = Microsoft.SharePoint.Utilities.SPUtility.GetLocalizedString("$Resources:Account", "core", (uint)localeLCID);
 				}
 				if (trace)
 					dmp += "<li>Account Column Name=" + dispName;
@@ -886,8 +885,7 @@ namespace TelvoTor
 
 				if (!String.IsNullOrEmpty(_Header))
 				{
-					string header = _Header;
-					lit += "<tr><td colspan=2>" + header + "</td></tr>";
+					lit += "<tr><td colspan=2>" + _Header + "</td></tr>";
 				}
 
 				foreach (string siteColl in siteCollections)
@@ -1464,7 +1462,7 @@ namespace TelvoTor
 																rowHtml += imgSrc;
 
 															}
-															rowHtml += HttpUtility.HtmlEncode(authorparts[1].Substring(1));
+															rowHtml += HttpUtility.HtmlEncode(displayName);
 															addBar = true;
 														}
 														if (_ShowDate)
@@ -1474,17 +1472,16 @@ namespace TelvoTor
 																rowHtml += " | ";
 															}
 															addBar = true;
-															DateTime dDate = DateTime.Parse(row["PublishedDate"].ToString());
 															if (_ShowTimeDelta)
 															{
-																string sDate = SPUtility.TimeDeltaAsString(dDate, userNow);
+																string sDate = SPUtility.TimeDeltaAsString(pubDate, userNow);
 																if (sDate == "No Date")
 																	sDate = "Today";
 																rowHtml += sDate;
 															}
 															else
 															{
-																rowHtml += string.Format("{0:" + dateFormat + "}", dDate);
+																rowHtml += string.Format("{0:" + dateFormat + "}", pubDate);
 															}
 														}
 
@@ -1511,7 +1508,6 @@ namespace TelvoTor
 
 														if (_ShowCategory)
 														{
-															string itemID1 = row["ID"].ToString();
 															bool foundItem = false;
 															SPListItem postItem = null;
 															try
@@ -1519,7 +1515,7 @@ namespace TelvoTor
 																SPListItemCollection items = list.Items;
 																foreach (SPListItem item in items)
 																{
-																	if (item["ID"].ToString() == itemID1)
+																	if (item["ID"].ToString() == itemID)
 																	{
 																		foundItem = true;
 																		postItem = item;
@@ -1529,10 +1525,10 @@ namespace TelvoTor
 															}
 															catch
 															{
-																dmp += "<li>List ID search error for ID " + itemID1;
+																dmp += "<li>List ID search error for ID " + itemID;
 															}
 															if (trace)
-																dmp += "<li>List ID=" + itemID1 + " " + foundItem;
+																dmp += "<li>List ID=" + itemID + " " + foundItem;
 															if (foundItem && postItem["PostCategory"] != null)
 															{
 																string catName = "";
@@ -1587,10 +1583,9 @@ namespace TelvoTor
 													if (trace)
 														dmp += "<br>adding row " + count;
 													#region Sorting
-													DateTime dt1 = DateTime.Parse(row["PublishedDate"].ToString());
 													if (count >= rowDates.Length)
 														Array.Resize(ref rowDates, count + 200);
-													rowDates[count] = dt1.ToString("yy-MM-dd-HH-mm") + "|" + (rows.Count - 1);
+													rowDates[count] = pubDate.ToString("yy-MM-dd-HH-mm") + "|" + (rows.Count - 1);
 													count++;
 													#endregion Sorting
 
@@ -1653,11 +1648,11 @@ namespace TelvoTor
 						dmp += "<br>- k=" + k;
 					if (t == 0)
 					{
-						lit += rows[k].ToString().Replace("[topline]", "");
+						lit += rows[k].ToString().Replace(topline, "");
 					}
 					else
 					{
-						lit += rows[k].ToString().Replace("[topline]", "border-top:1px solid silver");
+						lit += rows[k].ToString().Replace(topline, "border-top:1px solid silver");
 					}
 				}
 				lit += "</table>";
