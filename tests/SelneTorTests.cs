@@ -9,8 +9,8 @@ using Xunit;
 
 namespace TelvoTor.Tests
 {
-    // One test a job of the web part, each through a real page of a hosted copy of example/.
-    public class JobTests
+    // Tests of the web part, each through a real page of a hosted copy of example/.
+    public class SelneTorTests
     {
         const string Welcome = "Welcome to your Blog!";
 
